@@ -111,9 +111,9 @@ internal static partial class Setup
             || (File.Exists(unTmp) && FileVersionInfo.GetVersionInfo(unTmp).ProductName == AppName);
         if (Directory.Exists(dir) && Directory.GetFileSystemEntries(dir).Length > 0 && !upgrade)
             throw new Exception("The folder " + dir + " is not empty and is not a Pirate Odyssey folder. Run the setup with /D=<an empty folder>.");
-        // The trailing backslash keeps prefix checks exact: C:\GameX\ does not start with
+        // The trailing separator keeps prefix checks exact: C:\GameX\ does not start with
         // C:\Game\.
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // The first pass over the zip only sums uncompressed sizes and checks that every entry's
         // full path can be built, so a too-long path fails before the user is asked anything.
         long needed = Resource("app.zip", delegate(Stream r)
@@ -193,7 +193,7 @@ internal static partial class Setup
     {
         if (!Ask("Remove Pirate Odyssey from\n" + dir + " ?")) return 2;
         WaitAppClosed(dir);
-        string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+        string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         // remove only what this installer put there
         var dirSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Only paths listed in the embedded zip are deleted, so saves or other files the user
@@ -203,7 +203,7 @@ internal static partial class Setup
             using (var zip = new ZipArchive(r, ZipArchiveMode.Read))
                 foreach (ZipArchiveEntry e in zip.Entries)
                 {
-                    string d = Path.GetFullPath(Path.Combine(root, e.FullName)).TrimEnd('\\');
+                    string d = Path.GetFullPath(Path.Combine(root, e.FullName)).TrimEnd(Path.DirectorySeparatorChar);
                     // Entries that resolve outside the folder are skipped, the same way Install
                     // refuses them.
                     if (!d.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
@@ -259,10 +259,10 @@ internal static partial class Setup
             string loc = k == null ? null : k.GetValue("InstallLocation") as string;
             if (loc != null)
             {
-                string left = Path.GetFullPath(loc).TrimEnd('\\');
+                string left = Path.GetFullPath(loc).TrimEnd(Path.DirectorySeparatorChar);
                 // The entry is removed only when it names this folder, so uninstalling a second
                 // copy keeps the registered copy's entry.
-                if (left.Equals(root.TrimEnd('\\'), StringComparison.OrdinalIgnoreCase))
+                if (left.Equals(root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 {
                     // The read handle is closed before the key tree is deleted; false stops a
                     // missing key from throwing.
@@ -280,7 +280,7 @@ internal static partial class Setup
         string tmpName = tmpPrefix + Guid.NewGuid().ToString("N") + ".exe";
         // Tries to move the running exe to the temp folder, then to the install folder's parent,
         // so the install folder no longer holds it.
-        foreach (string tmpDir in new[] { Path.GetTempPath(), Path.GetDirectoryName(root.TrimEnd('\\')) })
+        foreach (string tmpDir in new[] { Path.GetTempPath(), Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar)) })
         {
             if (string.IsNullOrEmpty(tmpDir)) continue;
             var tmp = Path.Combine(tmpDir, tmpName);
@@ -318,7 +318,7 @@ internal static partial class Setup
         // cmd.exe reads these variables as %PO_UNINSTALLER% and %PO_DIR%; rmdir runs only when the
         // exe could not be moved out and thus still sits in the folder.
         psi.EnvironmentVariables["PO_UNINSTALLER"] = uninst;
-        psi.EnvironmentVariables["PO_DIR"] = root.TrimEnd('\\');
+        psi.EnvironmentVariables["PO_DIR"] = root.TrimEnd(Path.DirectorySeparatorChar);
         Process.Start(psi);
         return 0;
     }
@@ -428,10 +428,10 @@ internal static partial class Setup
     }
     static bool SameDir(string a, string b)
     {
-        // Null or empty is never the same as anything; case and a trailing backslash are ignored,
+        // Null or empty is never the same as anything; case and a trailing separator are ignored,
         // so C:\G\ equals c:\g.
         return !String.IsNullOrEmpty(a) && !String.IsNullOrEmpty(b)
-            && Path.GetFullPath(a).TrimEnd('\\').Equals(Path.GetFullPath(b).TrimEnd('\\'), StringComparison.OrdinalIgnoreCase);
+            && Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar).Equals(Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase);
     }
     static bool Ask(string q)
     {
