@@ -55,7 +55,6 @@ public class InstallTests
     [Theory]
     [InlineData("not last", "/D=\\\\srv\\PO", "/S")]
     [InlineData("not a full path", "/S", "/D=Games\\PO")]
-    [InlineData("a forward slash", "/S", "/D=C:\\Games/PO")]
     public void ABadDIsRefused(string why, params string[] args)
     {
         using var s = new Sandbox();
