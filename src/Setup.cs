@@ -103,12 +103,12 @@ internal static partial class Setup
             throw new Exception("The folder name must not contain % (Windows shortcuts would change it): " + dir);
         // ok to put files into a folder that already holds a game from this installer,
         // or that is where the current (older) install lives
-        string unTmp = Path.Combine(dir, "uninstall.exe");
+        string un = Path.Combine(dir, "uninstall.exe");
         // Treats the folder as an upgrade if it holds the game exe, is the registered install
         // location, or holds an uninstall.exe whose ProductName matches AppName.
         bool upgrade = File.Exists(Path.Combine(dir, Exe))
             || SameDir(dir, StoredLocation())
-            || (File.Exists(unTmp) && FileVersionInfo.GetVersionInfo(unTmp).ProductName == AppName);
+            || (File.Exists(un) && FileVersionInfo.GetVersionInfo(un).ProductName == AppName);
         if (Directory.Exists(dir) && Directory.GetFileSystemEntries(dir).Length > 0 && !upgrade)
             throw new Exception("The folder " + dir + " is not empty and is not a Pirate Odyssey folder. Run the setup with /D=<an empty folder>.");
         // The trailing separator keeps prefix checks exact: C:\GameX\ does not start with
@@ -139,7 +139,6 @@ internal static partial class Setup
 
         Directory.CreateDirectory(dir);
         string exe = Path.Combine(dir, Exe);
-        string un = Path.Combine(dir, "uninstall.exe");
         // Skips the copy when the running exe already is that file, since copying a file onto
         // itself fails.
         if (!Application.ExecutablePath.Equals(un, StringComparison.OrdinalIgnoreCase))
