@@ -156,9 +156,7 @@ internal static partial class Setup
                         throw new Exception("bad path in package: " + e.FullName);
                     if (IsDirEntry(e)) { Directory.CreateDirectory(dst); continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(dst));
-                    // Copies to locals so that each Retry lambda captures this entry's values.
-                    var entry = e; string to = dst;
-                    Retry(() => entry.ExtractToFile(to, true));
+                    Retry(() => e.ExtractToFile(dst, true));
                     bytes += e.Length;
                 }
             return 0;
@@ -208,8 +206,7 @@ internal static partial class Setup
                     if (!d.StartsWith(root, StringComparison.OrdinalIgnoreCase)) continue;
                     if (!IsDirEntry(e))
                     {
-                        string f = d;
-                        Retry(delegate { if (File.Exists(f)) File.Delete(f); });
+                        Retry(delegate { if (File.Exists(d)) File.Delete(d); });
                         d = Path.GetDirectoryName(d);
                     }
                     // Collects every parent folder down to, but not including, the root: with root
