@@ -255,10 +255,10 @@ internal static partial class Setup
             string loc = k == null ? null : k.GetValue("InstallLocation") as string;
             if (loc != null)
             {
-                string left = Path.GetFullPath(loc).TrimEnd(Path.DirectorySeparatorChar);
+                string registered = Path.GetFullPath(loc).TrimEnd(Path.DirectorySeparatorChar);
                 // The entry is removed only when it names this folder, so uninstalling a second
                 // copy keeps the registered copy's entry.
-                if (left.Equals(root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
+                if (registered.Equals(root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.OrdinalIgnoreCase))
                 {
                     // The read handle is closed before the key tree is deleted; false stops a
                     // missing key from throwing.
