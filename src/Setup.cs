@@ -309,7 +309,7 @@ internal static partial class Setup
         // Variables avoid breaking the command when paths contain cmd metacharacters;
         // ping gives a short delay before the uninstaller is deleted.
         var psi = new ProcessStartInfo("cmd.exe",
-            "/d /v:off /c ping -n 3 127.0.0.1 >nul & del /f /q \"%" + "PO_UNINSTALLER%\"" + (uninst == self ? " & rmdir \"%" + "PO_DIR%\"" : ""))
+            "/d /v:off /c ping -n 3 127.0.0.1 >nul & del /f /q \"%PO_UNINSTALLER%\"" + (uninst == self ? " & rmdir \"%PO_DIR%\"" : ""))
             { CreateNoWindow = true, UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
         // cmd.exe reads these variables as %PO_UNINSTALLER% and %PO_DIR%; rmdir runs only when the
         // exe could not be moved out and thus still sits in the folder.
